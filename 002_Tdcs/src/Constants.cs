@@ -40,7 +40,8 @@ namespace TDCSLib
         /// <summary>
         /// ProgramDataパス
         /// </summary>
-        public static readonly string ProgramDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\OneBe\TDCS\";
+        public static readonly string ProgramDataPath = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OneBe", "TDCS") + System.IO.Path.DirectorySeparatorChar;
 
         /// <summary>
         /// インストールフォルダー
@@ -50,7 +51,8 @@ namespace TDCSLib
         /// <summary>
         /// ログフォルダー
         /// </summary>
-        public static readonly string LogPath = ProgramDataPath + @"Logs\";
+        public static readonly string LogPath =
+            System.IO.Directory.CreateDirectory(ProgramDataPath + "Logs").FullName + System.IO.Path.DirectorySeparatorChar;
 
         /// <summary>
         /// OSのプロキシー情報

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
 using Newtonsoft.Json;
 using Windows.Foundation;
+using Windows.Networking.NetworkOperators;
 
 namespace TDCSLib
 {
@@ -179,5 +183,99 @@ namespace TDCSLib
     {
         [JsonProperty(PropertyName = "SMSNumber")]
         public string SmsNumber { get; set; }
+    }
+
+    [JsonObject(MemberSerialization.OptIn)]
+    public class MobileBroadbandInterface
+    {
+        [JsonProperty(PropertyName = "Manufacturer")]
+        public string Manufacturer { get; set; }
+        [JsonProperty(PropertyName = "Model")]
+        public string DeviceModel { get; set; }
+        [JsonProperty(PropertyName = "FirmwareVer")]
+        public string FirmwareVer { get; set; }
+        [JsonProperty(PropertyName = "TelephoneNumbers")]
+        public List<string> TelephoneNumbers { get; set; }
+        [JsonProperty(PropertyName = "SubscriberID")]
+        public string SubscribeId { get; set; }
+        [JsonProperty(PropertyName = "AccessPointName")]
+        public string AccessPointName { get; set; }
+        [JsonProperty(PropertyName = "DeviceStatus")]
+        public string DeviceStatus { get; set; }
+        [JsonProperty(PropertyName = "NetworkTypes")]
+        public string NetworkTypes { get; set; }
+        [JsonProperty(PropertyName = "SimICCID")]
+        public string SimIccId { get; set; }
+        [JsonProperty(PropertyName = "SimPINLocked")]
+        public bool SimPinLocked { get; set; }
+    }
+
+    /// <summary>
+    /// WWAN（モバイル ブロードバンド）の情報。
+    /// </summary>
+    public static class WwanInfo
+    {
+        /// <summary>
+        /// モデム設定の取得を待つ時間。
+        /// </summary>
+        private const int ConfigurationTimeoutMs = 5000;
+
+        /// <summary>
+        /// モバイル ブロードバンド インターフェースの一覧を取得する。
+        /// </summary>
+        /// <returns>一覧。モデムが無ければnull。応答が無ければManufacturerが"TimeOut"の1件。</returns>
+        public static List<MobileBroadbandInterface> GetMbiInfo()
+        {
+            var interfaces = new List<MobileBroadbandInterface>();
+            try
+            {
+                foreach (var accountId in MobileBroadbandAccount.AvailableNetworkAccountIds)
+                {
+                    var account = MobileBroadbandAccount.CreateFromNetworkAccountId(accountId);
+                    var device = account.CurrentDeviceInformation;
+
+                    IAsyncOperation<MobileBroadbandModemConfiguration> configuration =
+                        MobileBroadbandModem.FromId(device.DeviceId).GetCurrentConfigurationAsync();
+                    var watch = Stopwatch.StartNew();
+                    while (configuration.Status == AsyncStatus.Started)
+                    {
+                        if (watch.ElapsedMilliseconds > ConfigurationTimeoutMs)
+                        {
+                            return new List<MobileBroadbandInterface> { new MobileBroadbandInterface { Manufacturer = "TimeOut" } };
+                        }
+                        Thread.Sleep(50);
+                    }
+
+                    interfaces.Add(new MobileBroadbandInterface
+                    {
+                        Manufacturer = device.Manufacturer,
+                        DeviceModel = device.Model,
+                        FirmwareVer = device.FirmwareInformation,
+                        TelephoneNumbers = device.TelephoneNumbers.ToList(),
+                        SubscribeId = device.SubscriberId,
+                        AccessPointName = account.CurrentNetwork.AccessPointName,
+                        DeviceStatus = device.NetworkDeviceStatus.ToString(),
+                        NetworkTypes = device.DataClasses.ToString(),
+                        SimIccId = configuration.Status == AsyncStatus.Completed ? configuration.GetResults().Uicc?.SimIccId : null,
+                        SimPinLocked = device.NetworkDeviceStatus == NetworkDeviceStatus.DeviceLocked
+                    });
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+
+            return interfaces.Count == 0 ? null : interfaces;
+        }
+
+        /// <summary>
+        /// 最初のモバイル ブロードバンド インターフェースを取得する。
+        /// </summary>
+        /// <returns>インターフェース。モデムが無ければnull。</returns>
+        public static MobileBroadbandInterface GetMbiInfo2()
+        {
+            return GetMbiInfo()?.FirstOrDefault();
+        }
     }
 }

@@ -77,7 +77,7 @@ namespace TDCSLib
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
-                FileName = @".\FCTool.exe",
+                FileName = System.IO.Path.Combine(".", "FCTool.exe"),
                 Arguments = arguments
             };
 
@@ -99,7 +99,7 @@ namespace TDCSLib
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
-                FileName = @".\FCTool.exe",
+                FileName = System.IO.Path.Combine(".", "FCTool.exe"),
                 Arguments = "cmd=Inactivate InactivateCode=" + DateTime.Today.ToString("yyyyMMdd")
             };
 

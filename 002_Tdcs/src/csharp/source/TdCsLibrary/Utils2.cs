@@ -105,6 +105,11 @@ namespace TDCSLib
                 streamWriter.Flush();
             }
 
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return;
+            }
+
             FileSystemAccessRule fileAccessRule = new FileSystemAccessRule(
                 new NTAccount("Everyone"), FileSystemRights.FullControl, AccessControlType.Allow);
             FileSecurity fileSecurity = File.GetAccessControl(outFile);
