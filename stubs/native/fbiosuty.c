@@ -3,7 +3,8 @@
    ScriptVersion, Passcode); without that file the calls fail, as on a PC without CLEARSURE.
    Commands (all bytes of a command add up to 0 mod 256, its checksum makes it so):
      0x1000 activate:   header, fixed fields (the passcode among them), then AT_Command_Length script bytes;
-                        stores the passcode and marks the PC activated, in progress until a reboot.
+                        stores the passcode and the script's version ("CLEARSURE-SCRIPT <n>" first line)
+                        and marks the PC activated, in progress until a reboot.
      0x1001 inactivate: header and the passcode; with the stored passcode clears the activation, in
                         progress until a reboot; another passcode is refused.
    A reboot is modelled by editing Status in the state file. */
@@ -119,6 +120,11 @@ uint32_t GABI_FJMISC_SetBspfCommand_V2(const uint8_t *command, uint32_t size, ui
             if (size < ACTIVATE_FIXED_SIZE || size - ACTIVATE_FIXED_SIZE != atLength || passcode[0] == '\0') {
                 code = ERROR_BAD_COMMAND;
             } else {
+                char script[64];
+                read_field(command + ACTIVATE_FIXED_SIZE, atLength < sizeof(script) - 1 ? atLength : sizeof(script) - 1, script);
+                if (sscanf(script, "CLEARSURE-SCRIPT %u", &state.scriptVersion) != 1) {
+                    state.scriptVersion = 0;
+                }
                 memcpy(state.passcode, passcode, sizeof(passcode));
                 state.status |= STATUS_ACTIVATED | STATUS_IN_PROGRESS;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,7 +16,8 @@ namespace TDCS.Tests
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tdcs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path);
-            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.txt"))
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.txt")
+                .Concat(new[] { System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "policy.json") }))
             {
                 File.Copy(file, System.IO.Path.Combine(Path, System.IO.Path.GetFileName(file)));
             }

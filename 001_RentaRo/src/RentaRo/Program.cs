@@ -51,7 +51,7 @@ namespace RentaRo
                     break;
                 case CommandOption.CommandType.GetPasscode:
 
-                    CommandGetPasscode(opt);
+                    iExitCode = CommandGetPasscode(opt);
                     break;
                 case CommandOption.CommandType.GetInfo:
 

@@ -1,0 +1,30 @@
+namespace RentaRo
+{
+    /// <summary>
+    /// FCToolの終了コード。
+    /// </summary>
+    public enum FcExitCode
+    {
+        OK = 0,
+        PARAM_INVALID = 1,
+        PARAM_NOT_ADMINISTRATOR = 2,
+        MULTI_INSTANCE = 3,
+        CMD_GETINFO_FAILURE = 10,
+        CMD_GETSCRIPT_FILEERROR = 20,
+        CMD_GETSCRIPT_CONNFAIL = 21,
+        CMD_GETSMS_FILEERROR = 30,
+        CMD_GETSMS_REQUEST_FAILURE = 31,
+        CMD_ACT_NOT_SUPPORTED_TYPE = 40,
+        CMD_ACT_ALREADY_PROGRESS = 41,
+        CMD_ACT_AlREADY_ACTIVATED = 42,
+        CMD_ACT_NOT_INPUT_SMSNO = 43,
+        CMD_ACT_CONNECT_SERVER = 44,
+        CMD_ACT_GET_SCRIPT = 45,
+        CMD_ACT_SETCOMMAND_FAILURE = 46,
+        CMD_INACT_ALREADY_PROGRESS = 50,
+        CMD_INACT_ALREADY_INACTIVATED = 51,
+        CMD_INACT_PARAM_CODE = 52,
+        CMD_INACT_SETCOMMAND_FAILURE = 53,
+        UNEXCEPTED_ERROR = 99
+    }
+}
