@@ -15,6 +15,8 @@ namespace TDCS.Tests
     public sealed class TdServerOnLoopback : IDisposable
     {
         private readonly TdServer.StandInServer _server;
+        private readonly object _primaryTargetServer = Setting(Consts.ValueNamePrimaryTargetServer);
+        private readonly object _useSsl = Setting(Consts.ValueNameUseSsl);
 
         public TdServerOnLoopback()
         {
@@ -30,7 +32,26 @@ namespace TDCS.Tests
 
         public string Server { get; }
 
-        public void Dispose() => _server.Dispose();
+        public void Dispose()
+        {
+            _server.Dispose();
+            Restore(Consts.ValueNamePrimaryTargetServer, _primaryTargetServer);
+            Restore(Consts.ValueNameUseSsl, _useSsl);
+        }
+
+        private static object Setting(string name) => CommonUtils.GetRegistryValue(Consts.RegSubKeyTdCs, name, null);
+
+        private static void Restore(string name, object value)
+        {
+            if (value == null)
+            {
+                CommonUtils.DeleteRegistryValue(Consts.RegSubKeyTdCs, name);
+            }
+            else
+            {
+                CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, name, value, RegistryValueKind.String);
+            }
+        }
 
         /// <summary>
         /// Runs FCTool.exe as TDCSLib does, in the output folder; returns its exit code and what it printed.
