@@ -36,7 +36,7 @@ namespace TDCSRegistrationTool
         private bool _activationRequired;
 
         // Module Name
-        private const TdCsModule ModuleName = TdCsModule.RegistrationTool;
+        private const TdCsModule ModuleName = TdCsModule.TdCsRegistrationTool;
 
         // Vendor Specific
         private VendorSpecificInfo _vendorSpecificInfo;
@@ -137,10 +137,10 @@ namespace TDCSRegistrationTool
             Utils.Verbose("Window_Loaded: serialNumber=" + serialNumber, ModuleName, _encryptDebugLog);
 
             // Fujitsu Device Specific
-            if (_vendorSpecificInfo.FujitsuCsSupport)
+            if (_vendorSpecificInfo.PelvitiaCsSupport)
             {
                 LabelCsSupport.Content = Properties.Resources.SUPPORTED;
-                LabelCsActivationStatus.Content = _vendorSpecificInfo.FujitsuCsActivated ?
+                LabelCsActivationStatus.Content = _vendorSpecificInfo.PelvitiaCsActivated ?
                                                     Properties.Resources.ACTIVATED : Properties.Resources.NOT_ACTIVATED;
             }
             else
@@ -180,17 +180,17 @@ namespace TDCSRegistrationTool
                     _currentSimPhoneNumber = mbiInfo.TelephoneNumbers[0];
                 }
 
-                if (_vendorSpecificInfo.FujitsuCsActivated)
+                if (_vendorSpecificInfo.PelvitiaCsActivated)
                 {
                     LabelPhoneNumberTitle.Content = "アクティベーション時電話番号";
-                    if (_vendorSpecificInfo.FujitsuCsActivationSim == string.Empty)
+                    if (_vendorSpecificInfo.PelvitiaCsActivationSim == string.Empty)
                     {
                         LabelPhoneNumber.Content = "不明";
                         LabelPhoneNumber.Foreground = Brushes.Red;
                     }
                     else
                     {
-                        var tel = _vendorSpecificInfo.FujitsuCsActivationSim;
+                        var tel = _vendorSpecificInfo.PelvitiaCsActivationSim;
                         if (mbiInfo.SimPinLocked)
                         {
                             tel += " (SIM PINロック中)";
@@ -205,7 +205,7 @@ namespace TDCSRegistrationTool
                             tel += " (電話番号取得不可)";
                             LabelPhoneNumber.Foreground = Brushes.Red;
                         }
-                        else if (_vendorSpecificInfo.FujitsuCsActivationSim != _currentSimPhoneNumber)
+                        else if (_vendorSpecificInfo.PelvitiaCsActivationSim != _currentSimPhoneNumber)
                         {
                             tel += " (" + mbiInfo.TelephoneNumbers[0] + ")";
                             LabelPhoneNumber.Foreground = Brushes.Red;
@@ -261,7 +261,7 @@ namespace TDCSRegistrationTool
                 LblRegStatus.Content = Properties.Resources.NOT_REGISTERED;
                 TextBoxSerial.Text = serialNumber;
                 TextBoxSerial.IsEnabled = true;
-                if (_vendorSpecificInfo.FujitsuCsSupport &&
+                if (_vendorSpecificInfo.PelvitiaCsSupport &&
                     mbiInfo != null && !string.IsNullOrEmpty(mbiInfo.SimIccId) && !buggy)
                 {
                     _activationRequired = true;
@@ -291,7 +291,7 @@ namespace TDCSRegistrationTool
             }
             else
             {
-                if (_vendorSpecificInfo.FujitsuCsInProgress)
+                if (_vendorSpecificInfo.PelvitiaCsInProgress)
                 {
                     ButtonRegister.IsEnabled = false;
                     if (MessageBox.Show($"CLEARSUREのアクティベーションが完了していないため続行できません。完了には再起動が必要です。{Environment.NewLine}今すぐ再起動しますか？",
@@ -418,7 +418,7 @@ namespace TDCSRegistrationTool
                     Utils.Verbose("BtnManualPoll_Click: Found and Killed process of TDCSInform.", ModuleName, _encryptDebugLog);
                 }
                 MessageBox.Show("このPCは登録解除済です。", Properties.Resources.ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
-                Utils2.UnRegister(_vendorSpecificInfo.FujitsuCsActivated, ModuleName, _encryptDebugLog);
+                Utils2.UnRegister(_vendorSpecificInfo.PelvitiaCsActivated, ModuleName, _encryptDebugLog);
                 Utils.RestartServices(ModuleName, _encryptDebugLog);
                 Close();
                 return;
@@ -432,7 +432,7 @@ namespace TDCSRegistrationTool
                     Utils.Verbose("BtnManualPoll_Click: Found and Killed process of TDCSInform.", ModuleName, _encryptDebugLog);
                 }
                 MessageBox.Show("解約済です。", Properties.Resources.ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
-                Utils2.UnRegister(_vendorSpecificInfo.FujitsuCsActivated, ModuleName, _encryptDebugLog);
+                Utils2.UnRegister(_vendorSpecificInfo.PelvitiaCsActivated, ModuleName, _encryptDebugLog);
                 Utils.RestartServices(ModuleName, _encryptDebugLog);
                 Close();
                 return;
