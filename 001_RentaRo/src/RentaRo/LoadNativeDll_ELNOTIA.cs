@@ -32,19 +32,10 @@ namespace LoadNativeDll_ELNOTIA
     }
 
     /// <summary>
-    /// fbiosuty.dll（CLEARSURE BIOSインターフェース）を使う。
+    /// fbiosuty.dll（CLEARSURE BIOSインターフェース）をCsUtilsと同じく使う。
     /// </summary>
     internal static class ElnotiaUty
     {
-        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string lpFileName);
-
-        [DllImport("kernel32")]
-        static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
-
-        [DllImport("kernel32")]
-        static extern bool FreeLibrary(IntPtr hModule);
-
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         delegate uint PFN_SETCOMMAND(byte[] command, uint size, ref ushort status, ref ushort error);
 
@@ -184,7 +175,7 @@ namespace LoadNativeDll_ELNOTIA
         {
             command[ChecksumOffset] = unchecked((byte)-command.Sum(b => b));
 
-            IntPtr hDll = LoadLibrary(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\') + "\\fbiosuty.dll");
+            IntPtr hDll = CsUtils.LoadFjBiosUty();
             if (hDll == IntPtr.Zero)
             {
                 return ErrorNoDevice;
@@ -193,14 +184,14 @@ namespace LoadNativeDll_ELNOTIA
             try
             {
                 var pfnSetCommand = (PFN_SETCOMMAND)Marshal.GetDelegateForFunctionPointer(
-                    GetProcAddress(hDll, "GABI_FJMISC_SetBspfCommand_V2"), typeof(PFN_SETCOMMAND));
+                    CsUtils.GetProcAddress(hDll, "GABI_FJMISC_SetBspfCommand_V2"), typeof(PFN_SETCOMMAND));
                 ushort status = 0;
                 ushort error = 0;
                 return pfnSetCommand(command, (uint)command.Length, ref status, ref error);
             }
             finally
             {
-                FreeLibrary(hDll);
+                CsUtils.FreeLibrary(hDll);
             }
         }
     }

@@ -7,18 +7,18 @@ namespace TDCSLib
     public static class CsUtils
     {
         [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string lpFileName);
+        internal static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPWStr)] string lpFileName);
 
         [DllImport("kernel32")]
-        static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
+        internal static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
 
         [DllImport("kernel32")]
-        static extern bool FreeLibrary(IntPtr hModule);
+        internal static extern bool FreeLibrary(IntPtr hModule);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         delegate uint PFN_GETINFO(ref GabiFjMiscGetBspfInfoV2 bspfInfo, ref ushort status, ref ushort error);
 
-        private static IntPtr LoadFjBiosUty()
+        internal static IntPtr LoadFjBiosUty()
         {
             string pathFjBiosUtl = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\') + "\\fbiosuty.dll";
             return LoadLibrary(pathFjBiosUtl);
