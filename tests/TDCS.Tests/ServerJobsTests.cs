@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Common;
@@ -18,14 +17,8 @@ namespace TDCS.Tests
         private const TdCsModule Module = TdCsModule.TdCsCommSvc;
 
         /// <summary>A proxy setting whose proxy is not there.</summary>
-        private static ProxySetting DeadProxy()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return new ProxySetting { NeedProxy = true, ProxyServer = "127.0.0.1", ProxyPort = port };
-        }
+        private static ProxySetting DeadProxy() =>
+            new ProxySetting { NeedProxy = true, ProxyServer = "127.0.0.1", ProxyPort = TdServerOnLoopback.FreePort() };
 
         /// <summary>Answers each request with the next of its answers (status, body) and records the paths asked.</summary>
         private sealed class Responder : IDisposable
@@ -34,10 +27,7 @@ namespace TDCS.Tests
 
             public Responder(params (int Status, string Body)[] answers)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Server = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                Server = "127.0.0.1:" + TdServerOnLoopback.FreePort();
                 _listener.Prefixes.Add("http://" + Server + "/");
                 _listener.Start();
                 new Thread(() =>

@@ -20,10 +20,7 @@ namespace TDCS.Tests
 
         public TdServerOnLoopback()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = FreePort();
             Server = "127.0.0.1:" + port;
             _server = new TdServer.StandInServer(port);
             CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNamePrimaryTargetServer, Server, RegistryValueKind.String);
@@ -31,6 +28,16 @@ namespace TDCS.Tests
         }
 
         public string Server { get; }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public void Dispose()
         {
