@@ -100,7 +100,7 @@ namespace TDCSLib
                     deviceInfo.PelvitiaCsInProgress = (csStatus & IN_PROGRESS) == IN_PROGRESS;
 
                     var mbiInfo = WwanInfo.GetMbiInfo2();
-                    deviceInfo.PelvitiaCsBeepSupport = (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
+                    deviceInfo.PelvitiaCsBeepSupport = mbiInfo?.DeviceModel != null && (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
                     deviceInfo.PelvitiaCsCapability = Convert.ToString(csCapability, 2);
                 }
                 else if ((csCapability & (MUTEWARE_FUNCTION_BIT | WAN_TRANSFER)) == (MUTEWARE_FUNCTION_BIT | WAN_TRANSFER))
@@ -110,7 +110,7 @@ namespace TDCSLib
                     deviceInfo.PelvitiaCsActivated = (csStatus & DEVICE_STATUS_ENABLE) == DEVICE_STATUS_ENABLE;
                     deviceInfo.PelvitiaCsInProgress = (csStatus & IN_PROGRESS) == IN_PROGRESS;
                     var mbiInfo = WwanInfo.GetMbiInfo2();
-                    deviceInfo.PelvitiaCsBeepSupport = (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
+                    deviceInfo.PelvitiaCsBeepSupport = mbiInfo?.DeviceModel != null && (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
                     deviceInfo.PelvitiaCsCapability = Convert.ToString(csCapability, 2);
                 }
                 else if ((csCapability & MUTEWARE_FUNCTION_BIT) == MUTEWARE_FUNCTION_BIT)

@@ -46,6 +46,11 @@ namespace TDCS.Tests
                 File.WriteAllText(folder.FileOf("mbn.txt"), File.ReadAllText(folder.FileOf("mbn.txt")).Replace("EM7431", "EM7511"));
                 Assert.False(SystemUtils.GetVendorSpecificInfo().PelvitiaCsBeepSupport);
 
+                File.Delete(folder.FileOf("mbn.txt"));
+                var noModem = SystemUtils.GetVendorSpecificInfo();
+                Assert.False(noModem.PelvitiaCsBeepSupport);
+                Assert.Equal("1000000000000100", noModem.PelvitiaCsCapability);
+
                 File.Delete(folder.FileOf("fbiosuty.txt"));
                 var none = SystemUtils.GetVendorSpecificInfo();
                 Assert.False(none.PelvitiaCsSupport);

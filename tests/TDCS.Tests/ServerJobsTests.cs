@@ -62,6 +62,10 @@ namespace TDCS.Tests
 
                 var polling = Utils2.SendPollingRequest(Module, server.Server, server.Server, false, DeadProxy(), false, CommonUtils.GetUuid());
                 Assert.Equal(HttpStatusCode.PaymentRequired, polling.HttpStatus);
+
+                // asked over TLS, the secondary is not polled over plain HTTP: the plain server never answers
+                var overTls = Utils2.SendPollingRequest(Module, server.Server, server.Server, true, Consts.NoProxy, false, CommonUtils.GetUuid());
+                Assert.NotEqual(HttpStatusCode.PaymentRequired, overTls.HttpStatus);
             }
         }
 
@@ -69,7 +73,7 @@ namespace TDCS.Tests
         public void PollingAnswersAreParsedAndAFailedPrimaryFallsBackToTheSecondary()
         {
             using (var primary = new Responder((200, "{\"DataCreation\":\"2026-12-01T09:30:00Z\",\"PollingInterval\":30,\"UploadInterval\":120}"),
-                                               (204, ""), (200, "{broken"), (500, "")))
+                                               (204, ""), (200, "{broken"), (200, ""), (500, "")))
             using (var secondary = new Responder((200, "{\"PollingInterval\":15,\"UploadInterval\":60}")))
             {
                 PollingData Poll() => Utils2.SendPollingRequest(Module, primary.Server, secondary.Server, false, Consts.NoProxy, false, "uuid-1");
@@ -89,6 +93,10 @@ namespace TDCS.Tests
                 var broken = Poll();
                 Assert.Equal(HttpStatusCode.OK, broken.HttpStatus);
                 Assert.Equal(int.MaxValue, broken.PollingInterval);
+
+                var empty = Poll();
+                Assert.Equal(HttpStatusCode.OK, empty.HttpStatus);
+                Assert.Equal(int.MaxValue, empty.PollingInterval);
 
                 var fallback = Poll();
                 Assert.Equal(HttpStatusCode.OK, fallback.HttpStatus);
@@ -114,6 +122,12 @@ namespace TDCS.Tests
                 var text = Encoding.UTF8.GetString(stored);
                 Assert.DoesNotContain("UNLOCK-KEY-0001", text);
                 Assert.Equal(0, Convert.FromBase64String(text).Length % 16);
+            }
+
+            using (var broken = new Responder((200, "{broken"), (200, "{broken")))
+            {
+                Assert.Null(Utils2.ReceivePolicyData(Module, broken.Server, false, Consts.NoProxy, false));
+                Assert.Null(Utils2.ReceiveSmsNumber(Module, broken.Server, false, Consts.NoProxy, false));
             }
         }
 

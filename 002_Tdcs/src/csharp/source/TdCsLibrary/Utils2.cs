@@ -111,9 +111,9 @@ namespace TDCSLib
             }
 
             FileSystemAccessRule fileAccessRule = new FileSystemAccessRule(
-                new NTAccount("Everyone"), FileSystemRights.FullControl, AccessControlType.Allow);
+                new NTAccount("Everyone"), FileSystemRights.Read, AccessControlType.Allow);
             FileSecurity fileSecurity = File.GetAccessControl(outFile);
-            fileSecurity.AddAccessRule(fileAccessRule);
+            fileSecurity.SetAccessRule(fileAccessRule);
 
             File.SetAccessControl(outFile, fileSecurity);
         }
@@ -163,7 +163,7 @@ namespace TDCSLib
                               "Will try to poll to Secondary.", module, encryptDebugLog);
 
                 pollingResult = Polling(
-                    secondaryTargetServer, proxySetting, false,
+                    secondaryTargetServer, proxySetting, useSsl,
                     IPAddress.Any, module, encryptDebugLog, uuid);
 
                 if ((proxySetting.NeedProxy) &&
@@ -172,7 +172,7 @@ namespace TDCSLib
                 {
                     Utils.Verbose("SendPollingRequest: Failed to poll to Secondary. Will try without proxy", module, encryptDebugLog);
                     pollingResult = Polling(
-                        secondaryTargetServer, Consts.NoProxy, false,
+                        secondaryTargetServer, Consts.NoProxy, useSsl,
                         IPAddress.Any, module, encryptDebugLog, uuid);
                 }
 
@@ -315,6 +315,7 @@ namespace TDCSLib
             {
                 Utils.Verbose("RegisterClient: WebException " + e.Status.ToString() + 
                               " Message:" + e.Message, module, encryptDebugLog);
+                response = (HttpWebResponse)e.Response;
 
                 switch (e.Status)
                 {
@@ -450,7 +451,8 @@ namespace TDCSLib
 
                             try
                             {
-                                pollingResult = JsonConvert.DeserializeObject<PollingData>(responseString);
+                                pollingResult = JsonConvert.DeserializeObject<PollingData>(responseString) ??
+                                                throw new JsonSerializationException("No polling data");
                             }
                             catch
                             {
@@ -481,6 +483,7 @@ namespace TDCSLib
             {
                 Utils.Verbose("Polling: WebException " + e.Status.ToString() + 
                               " Message:" + e.Message, module, encryptDebugLog);
+                response = (HttpWebResponse)e.Response;
 
                 switch (e.Status)
                 {
@@ -641,6 +644,7 @@ namespace TDCSLib
             {
                 Utils.Verbose("UploadInfo: WebException " + e.Status.ToString() + 
                               " Message:" + e.Message, module, encryptDebugLog);
+                response = (HttpWebResponse)e.Response;
 
                 switch (e.Status)
                 {
@@ -787,6 +791,10 @@ namespace TDCSLib
                               " Message:" + e.Message, module, encryptDebugLog);
                 response = (HttpWebResponse)e.Response;
             }
+            catch (JsonException e)
+            {
+                Utils.Verbose("GetConfigData: JsonException Message:" + e.Message, module, encryptDebugLog);
+            }
             finally
             {
                 if (response != null)
@@ -932,6 +940,7 @@ namespace TDCSLib
             {
                 Utils.Verbose("UploadActionLog: WebException " + e.Status.ToString() + 
                               " Message:" + e.Message, module, encryptDebugLog);
+                response = (HttpWebResponse)e.Response;
 
                 switch (e.Status)
                 {
@@ -1057,6 +1066,10 @@ namespace TDCSLib
                 Utils.Verbose("GetSmsNumber: WebException " + e.Status.ToString() + 
                               " Message:" + e.Message, module, encryptDebugLog);
                 response = (HttpWebResponse)e.Response;
+            }
+            catch (JsonException e)
+            {
+                Utils.Verbose("GetSmsNumber: JsonException Message:" + e.Message, module, encryptDebugLog);
             }
             finally
             {
