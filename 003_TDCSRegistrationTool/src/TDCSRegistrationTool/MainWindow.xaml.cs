@@ -286,7 +286,7 @@ namespace TDCSRegistrationTool
             var args = App.CommandLineArgs;
             if (args != null)
             {
-                App.ReturnCode = ExecuteCommandLine(args, _useSsl, _primaryTargetServer, _secondaryTargetServer, _encryptDebugLog, _activationRequired, _currentSimPhoneNumber);
+                App.ReturnCode = ExecuteCommandLine(args, _useSsl, _primaryTargetServer, _secondaryTargetServer, _encryptDebugLog, _activationRequired, _currentSimPhoneNumber ?? LabelPhoneNumber.Content.ToString());
                 Close();
             }
             else
@@ -1219,13 +1219,6 @@ namespace TDCSRegistrationTool
                 return 5;
             }
 
-            // Restart services
-            if (!Utils.RestartServices(ModuleName, encryptDebugLog))
-            {
-                Utils.Verbose("ExecuteCommandLine: Could not restart services", ModuleName, encryptDebugLog);
-                return 7;
-            }
-
             Utils.Verbose("ExecuteCommandLine: Succeeded registration", ModuleName, encryptDebugLog);
 
             //レジストリ情報書き込み
@@ -1235,6 +1228,14 @@ namespace TDCSRegistrationTool
             CommonUtils.SetRegistryValue(RegBasePath, "LastPollTime", DateTime.UtcNow.ToString("G", CultureInfo.InvariantCulture), RegistryValueKind.String);
             CommonUtils.SetRegistryValue(RegBasePath, "LastUpdateTime", DateTime.UtcNow.ToString("G", CultureInfo.InvariantCulture), RegistryValueKind.String);
             //---レジストリ情報書き込み
+
+            // Restart services
+            if (!Utils.RestartServices(ModuleName, encryptDebugLog))
+            {
+                Utils.Verbose("ExecuteCommandLine: Could not restart services", ModuleName, encryptDebugLog);
+                return 7;
+            }
+
             return 0;
         }
 
