@@ -382,7 +382,7 @@ namespace TDCSLib
             var osvi = new OsVersionInfoW();
             osvi.dwOSVersionInfoSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(OsVersionInfoW));
 
-            if (NativeMethods.RtlGetVersion(ref osvi) != 0)
+            if (NativeMethods.RtlGetVersion(ref osvi) != Consts.StatusSuccess)
             {
                 throw new System.ComponentModel.Win32Exception("Failed to determine Windows build number.");
             }

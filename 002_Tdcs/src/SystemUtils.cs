@@ -130,7 +130,7 @@ namespace TDCSLib
                     deviceInfo.PelvitiaCsCapability = Convert.ToString(csCapability, 2);
                 }
 
-                deviceInfo.PelvitiaCsActivationSim = Common.CommonUtils.GetRegistryValue(Consts.RegSubKeyTdCs, "FjActivationSIM", string.Empty).ToSafeString();
+                deviceInfo.PelvitiaCsActivationSim = Common.CommonUtils.GetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNameFjActivationSim, string.Empty).ToSafeString();
             }
             catch (Exception)
             {

@@ -53,7 +53,7 @@ namespace TDCSLib
         /// <returns></returns>
         public static ProxySetting LoadProxyFromXml()
         {
-            string settingFile = Consts.ProgramDataPath + "OSProxySetting.xml";
+            string settingFile = Consts.ProgramDataPath + Consts.OsProxyFile;
             ProxySetting proxy;
 
             if (CommonUtils.FileExists(settingFile))
@@ -92,7 +92,7 @@ namespace TDCSLib
         /// <param name="setting">Proxy settings</param>
         public static void SaveProxyToXml(ProxySetting setting)
         {
-            string outFile = Consts.ProgramDataPath + "OSProxySetting.xml";
+            string outFile = Consts.ProgramDataPath + Consts.OsProxyFile;
             XmlSerializerNamespaces nameSpace = new XmlSerializerNamespaces();
             nameSpace.Add("", "");
 
@@ -1170,10 +1170,10 @@ namespace TDCSLib
             }
             Utils.Verbose("SetPolicy: " + outFile, TdCsModule, encryptDebugLog);
 
-            string res = Common.Encryption.EncryptString(outFile, "ENCRYPTION_KEY_PLACEHOLDER");
+            string res = Common.Encryption.EncryptString(outFile, Consts.EncPass);
             byte[] resByte = Encoding.UTF8.GetBytes(res);
 
-            Common.CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDCS", "PolicyData", resByte,
+            Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNamePolicyData, resByte,
                 Microsoft.Win32.RegistryValueKind.Binary);
         }
 
@@ -1197,14 +1197,14 @@ namespace TDCSLib
         {
             SetNullPolicy(moduleName, encryptDebugLog);
 
-            Common.CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDCS", "Polling",
-                                                (int)(0), RegistryValueKind.DWord);
-            Common.CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDCS", "UpdateInfo",
-                                                (int)(0), RegistryValueKind.DWord);
+            Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNamePolling,
+                                                0, RegistryValueKind.DWord);
+            Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNameUpdateInfo,
+                                                0, RegistryValueKind.DWord);
 
-            Common.CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDCS", "Registered",
+            Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNameRegistered,
                 "false", RegistryValueKind.String);
-            Common.CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDCS", "LastPollTime",
+            Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNameLastPolling,
                 DateTime.UtcNow.ToString("G", CultureInfo.InvariantCulture),
                 RegistryValueKind.String);
             SetUninstallPassword(string.Empty);
@@ -1213,7 +1213,7 @@ namespace TDCSLib
             {
                 int retDeactivate = CsUtils.DeactivateClearSure();
                 Utils.Verbose("UnRegister: Deactivation result = " + retDeactivate, moduleName, encryptDebugLog);
-                Common.CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDCS", "FjActivationSIM",
+                Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNameFjActivationSim,
                                                     string.Empty, RegistryValueKind.String);
             }
 
