@@ -202,7 +202,7 @@ namespace TDCSLib
                 {
                     pc.Name = s["Name"].ToSafeString();
                     pc.Model = s["Model"].ToSafeString();
-                    pc.Vendor = s["Manufacturer"].ToSafeString(); ;
+                    pc.Vendor = s["Manufacturer"].ToSafeString();
                     s.Dispose();
                 }
                 res.Dispose();
@@ -396,8 +396,8 @@ namespace TDCSLib
                                     DriveLetter = d.Name,
                                     FileSystem = d.DriveFormat,
                                     VolumeName = d.VolumeLabel,
-                                    Size = string.Format("{0:F2}", (double)(d.TotalSize / Math.Pow(1024, 3))),
-                                    FreeSpace = string.Format("{0:F2}", (double)(d.AvailableFreeSpace / Math.Pow(1024, 3)))
+                                    Size = string.Format("{0:F2}", d.TotalSize / Math.Pow(1024, 3)),
+                                    FreeSpace = string.Format("{0:F2}", d.AvailableFreeSpace / Math.Pow(1024, 3))
                                 })
                                 .ToList();
             }
@@ -441,7 +441,7 @@ namespace TDCSLib
 
                     string model = d["Model"].ToSafeString();
                     ulong cap = ulong.Parse(d["Size"].ToStringOrDefault("0"));
-                    string size = string.Format("{0:F2}", (double)(cap / Math.Pow(1024, 3)));
+                    string size = string.Format("{0:F2}", cap / Math.Pow(1024, 3));
                     string firmwareRev = d["FirmwareVersion"].ToSafeString();
                     string loc = d["PhysicalLocation"].ToSafeString();
 

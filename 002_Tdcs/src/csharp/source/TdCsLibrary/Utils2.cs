@@ -1129,22 +1129,22 @@ namespace TDCSLib
             ProxySetting proxySetting, bool encryptDebugLog)
         {
             // Specifying ip address was not failed
-            PhoneNumber config = GetSmsNumber(
+            PhoneNumber phoneNumber = GetSmsNumber(
                 primaryTargetServer, proxySetting, useSsl, IPAddress.Any,
                 module, encryptDebugLog);
 
             if (proxySetting.NeedProxy)
             {
-                if (config == null)
+                if (phoneNumber == null)
                 {
                     // Specifying ip address by config by using proxy was failed
-                    config = GetSmsNumber(
+                    phoneNumber = GetSmsNumber(
                         primaryTargetServer, Consts.NoProxy, useSsl, IPAddress.Any,
                         module, encryptDebugLog);
                 }
             }
 
-            return config;
+            return phoneNumber;
         }
 
         
@@ -1153,11 +1153,11 @@ namespace TDCSLib
         /// Sets the values of policies in registory.
         /// </summary>
         /// <param name="setting">PolicySettings</param>
-        /// <param name="TdCsModule">TdCsModule</param>
+        /// <param name="tdCsModule">TdCsModule</param>
         /// <param name="encryptDebugLog">Encrypt debuglog if true</param>
-        public static void SetPolicy(PolicySettings setting, TdCsModule TdCsModule, bool encryptDebugLog)
+        public static void SetPolicy(PolicySettings setting, TdCsModule tdCsModule, bool encryptDebugLog)
         {
-            string outFile;
+            string policyXml;
             XmlSerializerNamespaces nameSpace = new XmlSerializerNamespaces();
             nameSpace.Add("", "");
             XmlSerializer serializer = new XmlSerializer(typeof(PolicySettings));
@@ -1166,11 +1166,11 @@ namespace TDCSLib
                 serializer.Serialize(textWriter, setting, nameSpace);
                 textWriter.Flush();
 
-                outFile = textWriter.ToString();
+                policyXml = textWriter.ToString();
             }
-            Utils.Verbose("SetPolicy: " + outFile, TdCsModule, encryptDebugLog);
+            Utils.Verbose("SetPolicy: " + policyXml, tdCsModule, encryptDebugLog);
 
-            string res = Common.Encryption.EncryptString(outFile, Consts.EncPass);
+            string res = Common.Encryption.EncryptString(policyXml, Consts.EncPass);
             byte[] resByte = Encoding.UTF8.GetBytes(res);
 
             Common.CommonUtils.SetRegistryValue(Consts.RegSubKeyTdCs, Consts.ValueNamePolicyData, resByte,
@@ -1237,11 +1237,11 @@ namespace TDCSLib
                 Arguments = "SET " + pass
             };
 
-            using (Process config = new Process())
+            using (Process process = new Process())
             {
-                config.StartInfo = psi;
-                config.Start();
-                config.WaitForExit();
+                process.StartInfo = psi;
+                process.Start();
+                process.WaitForExit();
             }
         }
     }
