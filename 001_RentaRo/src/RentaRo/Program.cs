@@ -340,17 +340,17 @@ namespace RentaRo
             CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.debug, "GetSmsCommand Parameter\n" + strJson + "\n", true);
 
             // サーバへ接続
-            Fcs_CreateSmsResponse scriptresponse = new Fcs_CreateSmsResponse();
-            if (CreateSmsFromServer(opt, strJson, ref scriptresponse) != 0)
+            Fcs_CreateSmsResponse smsresponse = new Fcs_CreateSmsResponse();
+            if (CreateSmsFromServer(opt, strJson, ref smsresponse) != 0)
             {
                 return (int)FcExitCode.CMD_GETSCRIPT_CONNFAIL;
             }
 
-            CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info, "StatusCode: " + scriptresponse.status_code, true);
-            CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info,    "Message: " + scriptresponse.message, true);
-            if (int.Parse(scriptresponse.status_code) == 0)
+            CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info, "StatusCode: " + smsresponse.status_code, true);
+            CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info,    "Message: " + smsresponse.message, true);
+            if (int.Parse(smsresponse.status_code) == 0)
             {
-                CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info, "SmsData: " + scriptresponse.sms_data, true);
+                CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info, "SmsData: " + smsresponse.sms_data, true);
                 return (int)FcExitCode.OK;
             }
 
@@ -649,7 +649,6 @@ namespace RentaRo
             {
                 return ("");
             }
-            CalnoRex.PhoneNumberUty.TransformPhoneNumber(opt.sms_no);
             string forwd_836 = CalnoRex.PhoneNumberUty.IsInternationalNumber(opt.sms_no) ? opt.sms_no : CalnoRex.PhoneNumberUty.TransformPhoneNumber(opt.sms_no);
             string forwd_090 = CalnoRex.PhoneNumberUty.IsInternationalNumber(opt.sms_no) ? CalnoRex.PhoneNumberUty.TransformPhoneNumber(opt.sms_no) : opt.sms_no;
             string forwd_010 = CalnoRex.PhoneNumberUty.TransformPhoneNumber010(forwd_836);
@@ -710,7 +709,7 @@ namespace RentaRo
             var apitype = TdcsServerInfo.ApiType.script;
             string url = TdcsServerInfo.GetServerApiUrl(apitype, opt.servername, opt.fcclserver);
             string fcclauth = (opt.fcclserver == true) ? opt.fcclauth : "";
-            string ElnotiaProxy = (opt.sProxy == "") ? "" : "http://" + opt.sProxy; ;
+            string ElnotiaProxy = (opt.sProxy == "") ? "" : "http://" + opt.sProxy;
 
             CalnoRex.DebugUty.WriteLine(CalnoRex.DebugUty.LEVEL.info, "Connect server... URL=" + url + ", Proxy=" + ElnotiaProxy, opt.bVerbose);
             HttpStatusCode rc = ConnectGetScript(url, fcclauth, ElnotiaProxy, json, ref scriptresponse);
@@ -791,9 +790,8 @@ namespace RentaRo
                     string checkstr = readStream.ReadToEnd();
 
                     // JSONデシリアライズ
-                    System.IO.MemoryStream jsonStream02 = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(checkstr.ToString()));
-                    Fcs_GetScriptResponse scriptresponse02 = new DataContractJsonSerializer(typeof(Fcs_GetScriptResponse)).ReadObject(jsonStream02) as Fcs_GetScriptResponse;
-                    scriptresponse = scriptresponse02;
+                    System.IO.MemoryStream jsonStream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(checkstr));
+                    scriptresponse = new DataContractJsonSerializer(typeof(Fcs_GetScriptResponse)).ReadObject(jsonStream) as Fcs_GetScriptResponse;
                 }
             }
             catch (WebException ex)
@@ -884,7 +882,7 @@ namespace RentaRo
         /// <summary>
         /// CreateSmsをサーバに問い合わせる
         /// </summary>
-        private static int CreateSmsFromServer(CommandOption opt, string json, ref Fcs_CreateSmsResponse scriptresponse)
+        private static int CreateSmsFromServer(CommandOption opt, string json, ref Fcs_CreateSmsResponse smsresponse)
         {
             // APIの接続情報を取得
             var apitype = TdcsServerInfo.ApiType.smscommand;
@@ -923,14 +921,12 @@ namespace RentaRo
                     // JSONデシリアライズ
                     try
                     {
-                        System.IO.MemoryStream jsonStream02 = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(checkstr.ToString()));
-                        Fcs_CreateSmsResponse scriptresponse02 = new DataContractJsonSerializer(typeof(Fcs_CreateSmsResponse)).ReadObject(jsonStream02) as Fcs_CreateSmsResponse;
-                        scriptresponse = scriptresponse02;
+                        System.IO.MemoryStream jsonStream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(checkstr));
+                        smsresponse = new DataContractJsonSerializer(typeof(Fcs_CreateSmsResponse)).ReadObject(jsonStream) as Fcs_CreateSmsResponse;
                     }
                     catch (Exception ex)
                     {
-                        string errmsg = ex.Message;
-                        System.Console.WriteLine("Error: " + errmsg);
+                        System.Console.WriteLine("Error: " + ex.Message);
                         return -1;
                     }
                 }
@@ -941,15 +937,13 @@ namespace RentaRo
                 {
                     using (StreamReader sr = new StreamReader(((HttpWebResponse)ex.Response).GetResponseStream()))
                     {
-                        var errmsg = sr.ReadToEnd();
-                        System.Console.WriteLine("Error: " + errmsg);
+                        System.Console.WriteLine("Error: " + sr.ReadToEnd());
                         return -1;
                     }
                 }
                 else
                 {
-                    var errmsg = ex.Message;
-                    System.Console.WriteLine("Error: " + errmsg);
+                    System.Console.WriteLine("Error: " + ex.Message);
                     return -1;
                 }
             }
