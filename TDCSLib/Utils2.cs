@@ -346,7 +346,6 @@ namespace TDCSLib
                         break;
 
                     default:
-                        response = (HttpWebResponse)e.Response;
                         statusCode = response != null ? response.StatusCode : HttpStatusCode.BadGateway;
                         break;
                 }
@@ -684,7 +683,6 @@ namespace TDCSLib
                         break;
 
                     default:
-                        response = (HttpWebResponse)e.Response;
                         statusCode = response == null ? HttpStatusCode.UseProxy : response.StatusCode;
                         break;
                 }
@@ -961,7 +959,6 @@ namespace TDCSLib
                         break;
 
                     default:
-                        response = (HttpWebResponse)e.Response;
                         statusCode = response != null ? response.StatusCode : HttpStatusCode.UseProxy;
                         break;
                 }
