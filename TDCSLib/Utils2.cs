@@ -943,7 +943,7 @@ namespace TDCSLib
                 switch (e.Status)
                 {
                     case WebExceptionStatus.ProtocolError:
-                        statusCode = ((HttpWebResponse)e.Response).StatusCode;
+                        statusCode = response.StatusCode;
                         break;
 
                     case WebExceptionStatus.NameResolutionFailure:
