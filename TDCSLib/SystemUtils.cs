@@ -99,8 +99,7 @@ namespace TDCSLib
                     deviceInfo.PelvitiaCsActivated = (csStatus & DEVICE_STATUS_ENABLE) == DEVICE_STATUS_ENABLE;
                     deviceInfo.PelvitiaCsInProgress = (csStatus & IN_PROGRESS) == IN_PROGRESS;
 
-                    var mbiInfo = WwanInfo.GetMbiInfo2();
-                    deviceInfo.PelvitiaCsBeepSupport = mbiInfo?.DeviceModel != null && (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
+                    deviceInfo.PelvitiaCsBeepSupport = IsBeepSupportedModem();
                     deviceInfo.PelvitiaCsCapability = Convert.ToString(csCapability, 2);
                 }
                 else if ((csCapability & (MUTEWARE_FUNCTION_BIT | WAN_TRANSFER)) == (MUTEWARE_FUNCTION_BIT | WAN_TRANSFER))
@@ -109,8 +108,7 @@ namespace TDCSLib
                     deviceInfo.PelvitiaCsType = CS_MUTE_WWAN;
                     deviceInfo.PelvitiaCsActivated = (csStatus & DEVICE_STATUS_ENABLE) == DEVICE_STATUS_ENABLE;
                     deviceInfo.PelvitiaCsInProgress = (csStatus & IN_PROGRESS) == IN_PROGRESS;
-                    var mbiInfo = WwanInfo.GetMbiInfo2();
-                    deviceInfo.PelvitiaCsBeepSupport = mbiInfo?.DeviceModel != null && (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
+                    deviceInfo.PelvitiaCsBeepSupport = IsBeepSupportedModem();
                     deviceInfo.PelvitiaCsCapability = Convert.ToString(csCapability, 2);
                 }
                 else if ((csCapability & MUTEWARE_FUNCTION_BIT) == MUTEWARE_FUNCTION_BIT)
@@ -137,6 +135,15 @@ namespace TDCSLib
             }
 
             return deviceInfo;
+        }
+
+        /// <summary>
+        /// WWANモジュールがビープに対応する機種（EM7431、EM9191）か？モデムが無ければfalse。
+        /// </summary>
+        private static bool IsBeepSupportedModem()
+        {
+            var mbiInfo = WwanInfo.GetMbiInfo2();
+            return mbiInfo?.DeviceModel != null && (mbiInfo.DeviceModel.Contains("EM7431") || mbiInfo.DeviceModel.Contains("EM9191"));
         }
 
         /// <summary>
