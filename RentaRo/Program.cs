@@ -569,13 +569,17 @@ namespace RentaRo
         }
 
         /// <summary>
+        /// 多重起動禁止 (プロセス終了まで保持する)
+        /// </summary>
+        private static Mutex tMutex;
+
+        /// <summary>
         /// 多重起動禁止
         /// </summary>
         private static bool CheckMultiInstance()
         {
             string strMutexName = "rentaro{847A50A4-8CD4-4A53-884A-7CA509624282}";
 
-            Mutex tMutex;
             tMutex = new Mutex(false, strMutexName);
 
             // まだ起動していないならば

@@ -515,7 +515,7 @@ namespace CalnoRex
             if (enLevel <= SettingLevel)
             {
                 int hr = -1;
-                try { hr = Convert.ToInt32(typeof(Exception).InvokeMember("HResult", BindingFlags.GetProperty | BindingFlags.Instance | BindingFlags.NonPublic, null, excep, null, CultureInfo.InvariantCulture)); } catch (Exception) { }
+                try { hr = Convert.ToInt32(typeof(Exception).InvokeMember("HResult", BindingFlags.GetProperty | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, excep, null, CultureInfo.InvariantCulture)); } catch (Exception) { }
                 WriteL(String.Format((CultureInfo.CurrentCulture), "{0}\t{1}\t[{2}]\t{3}({4})\t{5}\t{6} (0x{7:X}): {8}", DateTime.Now, enLevel, Thread.CurrentThread.ManagedThreadId, bFullPathOfSourceFileName ? strSourceFileName : Path.GetFileName(strSourceFileName), lineno, strMethodName, excep.GetType(), hr, excep.Message));
             }
         }

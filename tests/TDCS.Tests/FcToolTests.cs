@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using LoadNativeDll_ELNOTIA;
 using RentaRo;
 using Xunit;
@@ -61,6 +62,10 @@ namespace TDCS.Tests
                 File.WriteAllText(json, "{\"clearsure_pw\": \"ABC\", \"smsnumber1\": \"\"}");
                 var refused = RunFcTool("cmd=GetScript jsonfile=" + json);
                 Assert.Contains("StatusCode: 101", refused.Output);
+
+                Assert.Equal((int)FcExitCode.CMD_GETSCRIPT_CONNFAIL, RunFcTool("cmd=GetScript smsno=" + SmsNo + " server=127.0.0.1:" + FreePort()).ExitCode);
+                var log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RentaRo" + Today + ".log");
+                Assert.Contains("WebException (0x80131509)", File.ReadAllLines(log).Last(line => line.Contains("WebException"))); // its HResult, not -1
 
                 var sms = RunFcTool("cmd=GetSmsCommand smscmd_act=Erase smscmd_no=3");
                 Assert.Equal(0, sms.ExitCode);
