@@ -87,10 +87,10 @@ namespace TDCSRegistrationTool
             _secondaryTargetServer = CommonUtils.GetRegistryValue(RegBasePath, "SecondaryTargetServer", "secondary-server.example").ToString();
 
             // 最終ポーリング日時の表示
-            _lastPollTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(RegBasePath, "LastPollTime", Consts.DateTimeMin).ToString());
+            _lastPollTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(RegBasePath, "LastPollTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
 
             // ポーリング間隔の取得
-            _policyCreationTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(RegBasePath, "DataCreationTime", Consts.DateTimeMin).ToString());
+            _policyCreationTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(RegBasePath, "DataCreationTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
             _policyId = CommonUtils.GetRegistryValue(RegBasePath, "PolicyId", string.Empty).ToString();
             _pollingInterval = int.Parse(CommonUtils.GetRegistryValue(RegBasePath, "Polling", 9999).ToString());
 
@@ -379,7 +379,7 @@ namespace TDCSRegistrationTool
 
         private void ButtonManualPoll_Click(object sender, RoutedEventArgs e)
         {
-            var lastDataCreationUtc = DateTime.Parse(CommonUtils.GetRegistryValue(RegBasePath, "DataCreationTime", Consts.DateTimeMin).ToString());
+            var lastDataCreationUtc = DateTime.Parse(CommonUtils.GetRegistryValue(RegBasePath, "DataCreationTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
             var policyId = CommonUtils.GetRegistryValue(RegBasePath, "PolicyId", string.Empty).ToString();
 
 
@@ -935,32 +935,34 @@ namespace TDCSRegistrationTool
         {
             try
             {
-                var serviceController = new ServiceController("TDCSSvc");
-                switch (serviceController.Status)
+                using (var serviceController = new ServiceController("TDCSSvc"))
                 {
-                    case ServiceControllerStatus.Running:
-                        LblMainService.Content = Properties.Resources.RUNNING;
-                        break;
+                    switch (serviceController.Status)
+                    {
+                        case ServiceControllerStatus.Running:
+                            LblMainService.Content = Properties.Resources.RUNNING;
+                            break;
 
-                    case ServiceControllerStatus.Stopped:
-                        LblMainService.Content = Properties.Resources.STOPPED;
-                        break;
+                        case ServiceControllerStatus.Stopped:
+                            LblMainService.Content = Properties.Resources.STOPPED;
+                            break;
 
-                    case ServiceControllerStatus.Paused:
-                        LblMainService.Content = Properties.Resources.PAUSED;
-                        break;
+                        case ServiceControllerStatus.Paused:
+                            LblMainService.Content = Properties.Resources.PAUSED;
+                            break;
 
-                    case ServiceControllerStatus.StartPending:
-                        LblMainService.Content = "開始中";
-                        break;
+                        case ServiceControllerStatus.StartPending:
+                            LblMainService.Content = "開始中";
+                            break;
 
-                    case ServiceControllerStatus.StopPending:
-                    case ServiceControllerStatus.ContinuePending:
-                    case ServiceControllerStatus.PausePending:
-                        break;
+                        case ServiceControllerStatus.StopPending:
+                        case ServiceControllerStatus.ContinuePending:
+                        case ServiceControllerStatus.PausePending:
+                            break;
 
-                    default:
-                        throw new ArgumentOutOfRangeException();
+                        default:
+                            throw new ArgumentOutOfRangeException();
+                    }
                 }
             }
             catch (InvalidOperationException)
@@ -970,20 +972,22 @@ namespace TDCSRegistrationTool
 
             try
             {
-                var serviceController = new ServiceController("TDCSCommSvc");
-                switch (serviceController.Status)
+                using (var serviceController = new ServiceController("TDCSCommSvc"))
                 {
-                    case ServiceControllerStatus.Running:
-                        LblNetworkService.Content = Properties.Resources.RUNNING;
-                        break;
+                    switch (serviceController.Status)
+                    {
+                        case ServiceControllerStatus.Running:
+                            LblNetworkService.Content = Properties.Resources.RUNNING;
+                            break;
 
-                    case ServiceControllerStatus.Stopped:
-                        LblNetworkService.Content = Properties.Resources.STOPPED;
-                        break;
+                        case ServiceControllerStatus.Stopped:
+                            LblNetworkService.Content = Properties.Resources.STOPPED;
+                            break;
 
-                    case ServiceControllerStatus.Paused:
-                        LblNetworkService.Content = Properties.Resources.PAUSED;
-                        break;
+                        case ServiceControllerStatus.Paused:
+                            LblNetworkService.Content = Properties.Resources.PAUSED;
+                            break;
+                    }
                 }
             }
             catch (InvalidOperationException)
